@@ -228,7 +228,7 @@ public static class MailConnector
         client.Timeout = 15000;
         // The sender address is the credential's user name, so From matches the account that
         // authenticates.
-        var credentials = (NetworkCredential)client.Credentials;
+        var credentials = ((ICredentialsByHost)client.Credentials).GetCredential(client.Host, client.Port, "Basic");
         using (var message = mailParams.ToMailMessage(credentials.UserName))
         {
             client.Send(message);
