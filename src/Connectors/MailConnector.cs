@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -242,9 +243,13 @@ public static class MailConnector
 
     private static void SendBackupMessage(MailParams mailParams, string password)
     {
-        using (var client = new SmtpClient("smtp.mail.ru", 587))
+        // The appSettings BackupSmtpHost and BackupSmtpPort name the backup server, smtp.mail.ru
+        // and 587 when absent.
+        var host = ConfigurationManager.AppSettings["BackupSmtpHost"] ?? "smtp.mail.ru";
+        var port = int.Parse(ConfigurationManager.AppSettings["BackupSmtpPort"] ?? "587");
+        using (var client = new SmtpClient(host, port))
         {
-            // The backup server is reached on port 587 with STARTTLS, always as BackupUserName.
+            // The backup server is reached with STARTTLS, always as BackupUserName.
             client.EnableSsl = true;
             client.UseDefaultCredentials = false;
             client.Credentials = new NetworkCredential(BackupUserName, password);
