@@ -22,6 +22,7 @@ public static class EnumExtensions
     private static TAttribute[] GetAttributes<TAttribute>(System.Enum value) where TAttribute : System.Attribute
     {
         var type = value.GetType();
-        return (TAttribute[])System.Attribute.GetCustomAttributes(type.GetField(System.Enum.GetName(type, value)), typeof(TAttribute));
+        var name = System.Enum.GetName(type, value);
+        return name == null ? new TAttribute[0] : (TAttribute[])System.Attribute.GetCustomAttributes(type.GetField(name), typeof(TAttribute));
     }
 }

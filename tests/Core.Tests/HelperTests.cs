@@ -58,6 +58,7 @@ public class HelperTests
     {
         Assert.Equal("Норма", Result.Normal.GetDescription());
         Assert.Equal("Deviation", Result.Deviation.GetDescription());
+        Assert.Equal("5", ((Result)5).GetDescription());
     }
 
     [Fact]
