@@ -13,25 +13,21 @@ public static class XmlConverter<T>
     /// </summary>
     public static T ConvertFromXml(string xml)
     {
-        var subReq = new XmlSerializer(typeof(T));
+        var serializer = new XmlSerializer(typeof(T));
         
         using (var sr = new StringReader(xml))
         {
-            var data = (T)subReq.Deserialize(sr);
-
-            return data;
+            return (T)serializer.Deserialize(sr);
         }
     }
 
     public static object ConvertFromXml(string xml, System.Type type)
     {
-        var subReq = new XmlSerializer(type);
+        var serializer = new XmlSerializer(type);
 
         using (var sr = new StringReader(xml))
         {
-            var data = subReq.Deserialize(sr);
-
-            return data;
+            return serializer.Deserialize(sr);
         }
     }
 
@@ -41,11 +37,11 @@ public static class XmlConverter<T>
     /// </summary>
     public static string ConvertToXml(object instance, System.Type type)
     {
-        var subReq = new XmlSerializer(type);
+        var serializer = new XmlSerializer(type);
 
         using (var sw = new StringWriter())
         {
-            subReq.Serialize(sw, instance);
+            serializer.Serialize(sw, instance);
 
             return sw.ToString();
         }
@@ -53,11 +49,11 @@ public static class XmlConverter<T>
 
     public static string ConvertToXml(T instance)
     {
-        var subReq = new XmlSerializer(typeof(T));
+        var serializer = new XmlSerializer(typeof(T));
 
         using (var sw = new StringWriter())
         {
-            subReq.Serialize(sw, instance);
+            serializer.Serialize(sw, instance);
 
             return sw.ToString();
         }
