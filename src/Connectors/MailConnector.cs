@@ -116,9 +116,9 @@ public static class MailConnector
             using (var tcp = new TcpClient())
             {
                 var connect = tcp.BeginConnect(client.Host, client.Port, null, null);
-                using (var timeout = connect.AsyncWaitHandle)
+                using (var waitHandle = connect.AsyncWaitHandle)
                 {
-                    if (!timeout.WaitOne(5000))
+                    if (!waitHandle.WaitOne(5000))
                     {
                         throw new IOException("Primary SMTP connection timed out.");
                     }
@@ -190,9 +190,9 @@ public static class MailConnector
         }
 
         // The first SocketException in the inner chain decides the result.
-        for (var ex2 = ex.InnerException; ex2 != null; ex2 = ex2.InnerException)
+        for (var inner = ex.InnerException; inner != null; inner = inner.InnerException)
         {
-            if (ex2 is SocketException socket)
+            if (inner is SocketException socket)
             {
                 return socket.SocketErrorCode == SocketError.ConnectionRefused ||
                        socket.SocketErrorCode == SocketError.HostNotFound ||
@@ -362,8 +362,8 @@ public static class MailConnector
         return false;
     }
 
-    private static string CreateMessage(string user, Exception ex)
+    private static string CreateMessage(string subject, Exception ex)
     {
-        return $"Результаты анализов '{user}' не отправлены по следующей причине: {ex.Message}";
+        return $"Результаты анализов '{subject}' не отправлены по следующей причине: {ex.Message}";
     }
 }
